@@ -1,11 +1,7 @@
 using System;
 using System.Security.Permissions;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
-using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.WebControls;
 
 namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
 {
@@ -247,7 +243,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                     }
                     if (!chkfieldstoinclude)
                     {
-                        throw new Exception(fieldstoinclude1 + " one of the Field Not found in" + lstname1);
+                        throw new Exception(fieldstoinclude1 + " one of the Field Not found in " + lstname1);
                     }
 
                 }
@@ -300,9 +296,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         foreach (string fieldnew in fieldstoinclude2)
                         {
                             // Names and values are HTML-encoded because they go into an HTML body.
-                            // An empty value in any included field makes ToString throw, and no
-                            // mail is sent.
-                            strtable = strtable + "<tr><td>" + SPHttpUtility.HtmlEncode(fieldnew) + ":  " + SPHttpUtility.HtmlEncode(properties.ListItem[fieldnew].ToString()) + "</td></tr><tr></tr>";
+                            strtable = strtable + "<tr><td>" + SPHttpUtility.HtmlEncode(fieldnew) + ":  " + SPHttpUtility.HtmlEncode(Convert.ToString(properties.ListItem[fieldnew])) + "</td></tr><tr></tr>";
 
                         }
                         string title = Convert.ToString(properties.ListItem["Title"]);
@@ -358,7 +352,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         string[] fieldstoinclude2 = fieldstoinclude1.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                         foreach (string fieldnew in fieldstoinclude2)
                         {
-                            strtable = strtable + "<tr><td>" + SPHttpUtility.HtmlEncode(fieldnew) + ":  " + SPHttpUtility.HtmlEncode(properties.ListItem[fieldnew].ToString()) + "</td></tr><tr></tr>";
+                            strtable = strtable + "<tr><td>" + SPHttpUtility.HtmlEncode(fieldnew) + ":  " + SPHttpUtility.HtmlEncode(Convert.ToString(properties.ListItem[fieldnew])) + "</td></tr><tr></tr>";
 
                         }
                         string title = Convert.ToString(properties.ListItem["Title"]);
