@@ -82,7 +82,7 @@ namespace Microsoft.SharePoint.Client
 
         public List GetById(Guid id) => new List(Context, () => SiteFile.ById(El.Elements("List"), id));
 
-        public List GetByTitle(string title) => new List(Context, () => El.Elements("List").FirstOrDefault(l => (string)l.Attribute("Title") == title));
+        public List GetByTitle(string title) => new List(Context, () => SiteFile.ListByTitle(El, title));
     }
 
     public class List : ClientObject

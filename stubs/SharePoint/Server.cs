@@ -83,7 +83,7 @@ namespace Microsoft.SharePoint
         internal SPListCollection(SPWeb web) { this.web = web; }
 
         public SPList this[string title] =>
-            new SPList(web, web.Site.File.Web.Elements("List").FirstOrDefault(l => (string)l.Attribute("Title") == title)
+            new SPList(web, SiteFile.ListByTitle(web.Site.File.Web, title)
                 ?? throw new ArgumentException("List '" + title + "' does not exist at site with URL '" + web.Url + "'."));
     }
 

@@ -33,6 +33,9 @@ namespace Microsoft.SharePoint
         internal static XElement ById(IEnumerable<XElement> elements, object id) =>
             elements.FirstOrDefault(e => string.Equals((string)e.Attribute("ID"), id.ToString(), StringComparison.OrdinalIgnoreCase));
 
+        internal static XElement ListByTitle(XElement web, string title) =>
+            web.Elements("List").FirstOrDefault(l => (string)l.Attribute("Title") == title);
+
         /// <summary>
         /// The internal name of the list's field whose title or internal name is given; null if none.
         /// </summary>
