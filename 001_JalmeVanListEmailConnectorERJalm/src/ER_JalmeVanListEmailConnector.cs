@@ -301,15 +301,19 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         }
                         string title = Convert.ToString(properties.ListItem["Title"]);
 
-                        string urldisplay = properties.Web.Site.RootWeb.Url + "//" + properties.List.DefaultDisplayFormUrl;
-                        string urllist = properties.Web.Site.RootWeb.Url + "//" + properties.List.DefaultViewUrl;
+                        string urldisplay = properties.Web.Site.MakeFullUrl(properties.List.DefaultDisplayFormUrl);
+                        string urllist = properties.Web.Site.MakeFullUrl(properties.List.DefaultViewUrl);
                         // The first row is the separator line for replies. Text a recipient writes
                         // above it is meant to be the reply.
                         strbody = "<html><div style=\"font-size: 12pt; font-family:Segoe UI;\"><table style=\"font-size: 12pt; font-family:Segoe UI;\"><tr><td>--Write ABOVE THIS LINE to post a reply--</td></tr><tr><td>An <a href='" + urldisplay + "?ID=" + properties.ListItem["ID"].ToString() + "'>item</a> in the <a href='" + urllist + "'>Requests</a> list has been created/updated. </td> </tr>" + strtable + "</table></div></html>";
 
                         // The user field value has the form "id;#name". SPFieldUserValue resolves
-                        // it to the SPUser whose Email becomes the recipient. An empty field
-                        // throws here.
+                        // it to the SPUser whose Email becomes the recipient. An empty field sends
+                        // no mail.
+                        if (properties.ListItem[fieldname_sendemailto] == null)
+                        {
+                            continue;
+                        }
                         SPFieldUserValue userVal = new SPFieldUserValue(properties.Web, properties.ListItem[fieldname_sendemailto].ToString());
                         SPUser spUser = userVal.User;
                         string mailTo = spUser.Email;
@@ -357,10 +361,14 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         }
                         string title = Convert.ToString(properties.ListItem["Title"]);
 
-                        string urldisplay = properties.Web.Site.RootWeb.Url + "//" + properties.List.DefaultDisplayFormUrl;
-                        string urllist = properties.Web.Site.RootWeb.Url + "//" + properties.List.DefaultViewUrl;
+                        string urldisplay = properties.Web.Site.MakeFullUrl(properties.List.DefaultDisplayFormUrl);
+                        string urllist = properties.Web.Site.MakeFullUrl(properties.List.DefaultViewUrl);
                         strbody = "<html><div style=\"font-size: 12pt; font-family:Segoe UI;\"><table style=\"font-size: 12pt; font-family:Segoe UI;\"><tr><td>--Write ABOVE THIS LINE to post a reply--</td></tr><tr><td>An <a href='" + urldisplay + "?ID=" + properties.ListItem["ID"].ToString() + "'>item</a> in the <a href='" + urllist + "'>Requests</a> list has been created/updated. </td> </tr>" + strtable + "</table></div></html>";
 
+                        if (properties.ListItem[fieldname_sendemailto] == null)
+                        {
+                            continue;
+                        }
                         SPFieldUserValue userVal = new SPFieldUserValue(properties.Web, properties.ListItem[fieldname_sendemailto].ToString());
                         SPUser spUser = userVal.User;
                         string mailTo = spUser.Email;

@@ -49,12 +49,12 @@ namespace ReadEmail
                 {
                     parsedEmail["HasValidData"] = "true";
                     string DataLevelDelimiter = Regex.Split(Subject, MailSettings["Separator"], RegexOptions.IgnoreCase)[1];
-                    if (DataLevelDelimiter.IndexOf(',') > 0)
+                    if (DataLevelDelimiter.IndexOf(',') > 0 && DataLevelDelimiter.Split(',').Length > 2)
                     {
                         parsedEmail["WebId"] = DataLevelDelimiter.Split(',')[0].Replace('(', ' ').TrimStart();
                         parsedEmail["ListId"] = DataLevelDelimiter.Split(',')[1].Replace('(', ' ').TrimStart();
                         parsedEmail["ItemId"] = DataLevelDelimiter.Split(',')[2].Replace(')', ' ').TrimEnd();
-                        parsedEmail["Comment"] = "<br><b>" + oEmail.From.DisplayName + "</b> " + oEmail.Date.Value.ToString("M/d/yyyy hh:mm tt") + "<br><br>" + RemoveHeader(Regex.Split(oEmail.Body.Text, MailSettings["MailReplySeparator"])[0], 6);
+                        parsedEmail["Comment"] = "<br><b>" + WebUtility.HtmlEncode(oEmail.From.DisplayName) + "</b> " + oEmail.Date.Value.ToString("M/d/yyyy hh:mm tt") + "<br><br>" + RemoveHeader(WebUtility.HtmlEncode(Regex.Split(oEmail.Body.Text, MailSettings["MailReplySeparator"])[0]), 6);
                         //Setting the appended comment in this step
                     }
                     else
@@ -86,7 +86,7 @@ namespace ReadEmail
 
         static void UpdateListItemComments(string Title, ImapX.Message oEmail)
         {
-            ClientContext ctx = new ClientContext(MailSettings["SiteURL"]);
+            using ClientContext ctx = new ClientContext(MailSettings["SiteURL"]);
             ctx.Credentials = new NetworkCredential(MailSettings["SharePointUserName"], MailSettings["SharePointPassword"]);
 
             Site spSite = ctx.Site;

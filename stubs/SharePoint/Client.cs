@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint.Client
         internal XElement El => el ??= find() ?? throw new ServerException(GetType().Name + " does not exist. It may have been deleted by another user.");
     }
 
-    public class ClientContext
+    public class ClientContext : IDisposable
     {
         internal readonly SiteFile File;
         private readonly List<ClientObject> loaded = new List<ClientObject>();
@@ -57,6 +57,15 @@ namespace Microsoft.SharePoint.Client
             {
                 File.Save();
             }
+            loaded.Clear();
+            updated.Clear();
+        }
+
+        /// <summary>
+        /// Drops the requests not yet sent by ExecuteQuery.
+        /// </summary>
+        public void Dispose()
+        {
             loaded.Clear();
             updated.Clear();
         }

@@ -60,6 +60,8 @@ namespace Microsoft.SharePoint
         }
 
         public SPWeb RootWeb { get; }
+
+        public string MakeFullUrl(string strUrl) => new Uri(new Uri(RootWeb.Url), strUrl).AbsoluteUri;
     }
 
     public class SPWeb
@@ -102,8 +104,9 @@ namespace Microsoft.SharePoint
         public Guid ID => Guid.Parse((string)El.Attribute("ID"));
         public SPFieldCollection Fields => new SPFieldCollection(El.Elements("Field").Select(f => new SPField((string)f.Attribute("Title"), (string)f.Attribute("InternalName"))));
         public SPView DefaultView => new SPView();
-        public string DefaultDisplayFormUrl => "Lists/" + Title + "/DispForm.aspx";
-        public string DefaultViewUrl => "Lists/" + Title + "/AllItems.aspx";
+        public string DefaultDisplayFormUrl => ServerRelativeUrl + "/DispForm.aspx";
+        public string DefaultViewUrl => ServerRelativeUrl + "/AllItems.aspx";
+        private string ServerRelativeUrl => new Uri(ParentWeb.Url).AbsolutePath.TrimEnd('/') + "/Lists/" + Title;
 
         public SPListItem AddItem() => new SPListItem(this, new XElement("Item"));
 

@@ -36,11 +36,15 @@ namespace ListEmailConnector.Tests
                 inbox.Store(UniqueIdRange.All, new StoreFlagsRequest(StoreAction.Add, MessageFlags.Deleted));
                 inbox.Expunge();
             }
-            var alice = new MailboxAddress("Alice Smith", "alice@localhost");
+            var alice = new MailboxAddress("Alice Smith & Co", "alice@localhost");
             var connector = new MailboxAddress("", settings["UserName"] + "@localhost");
+            UniqueId oneComma = inbox.Append(new MimeMessage(new[] { alice }, new[] { connector }, "RE: Requests Request Ink -:-(1,2)", new TextPart("plain")
+            {
+                Text = "Done.\n" + settings["MailReplySeparator"] + "\n"
+            })).Value;
             UniqueId reply = inbox.Append(new MimeMessage(new[] { alice }, new[] { connector }, "RE: " + subject, new TextPart("plain")
             {
-                Text = "Looks good, thanks.\n________________________________\nFrom: connector@localhost\nSent: Sunday\nTo: alice@localhost\nSubject: " + subject
+                Text = "Looks good, 2 < 3 & thanks.\n________________________________\nFrom: connector@localhost\nSent: Sunday\nTo: alice@localhost\nSubject: " + subject
                     + "\n\n" + settings["MailReplySeparator"] + "\nAn item in the Requests list has been created/updated.\n"
             })).Value;
             UniqueId other = inbox.Append(new MimeMessage(new[] { alice }, new[] { connector }, "Lunch?", new TextPart("plain") { Text = "At noon?\n" })).Value;
@@ -51,11 +55,12 @@ namespace ListEmailConnector.Tests
             Assert.True(run.WaitForExit(TimeSpan.FromMinutes(3)));
             Assert.Equal(0, run.ExitCode);
 
-            Assert.Matches(@"^<br><b>Alice Smith</b> \d+/\d+/\d{4} \d\d:\d\d [AP]M<br><br>Looks good, thanks.\r?$",
+            Assert.Matches(@"^<br><b>Alice Smith &amp; Co</b> \d+/\d+/\d{4} \d\d:\d\d [AP]M<br><br>Looks good, 2 &lt; 3 &amp; thanks.\r?$",
                 Convert.ToString(SPContext.Current.Web.Lists["Requests"].GetItemById(1)["Discussion"]));
-            var flags = inbox.Fetch(new[] { reply, other }, MessageSummaryItems.Flags).ToDictionary(m => m.UniqueId, m => m.Flags.Value);
+            var flags = inbox.Fetch(new[] { oneComma, reply, other }, MessageSummaryItems.Flags).ToDictionary(m => m.UniqueId, m => m.Flags.Value);
             Assert.True(flags[reply].HasFlag(MessageFlags.Seen));
             Assert.False(flags[other].HasFlag(MessageFlags.Seen));
+            Assert.False(flags[oneComma].HasFlag(MessageFlags.Seen));
         }
     }
 }

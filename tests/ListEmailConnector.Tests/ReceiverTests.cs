@@ -29,15 +29,23 @@ namespace ListEmailConnector.Tests
             Assert.Empty(Directory.GetFiles(Drop));
 
             Host(Row("Requests", "Title,Status", "Assigned To", "Discussion"));
-            Assert.Equal((0, "2"), Host("add", "Requests", "Title=Printer & <toner>", "Status=", "Assigned To=2;#Bob Jones"));
-            MimeMessage mail = MimeMessage.Load(Assert.Single(Directory.GetFiles(Drop)));
+            Assert.Equal((0, "2"), Host("add", "Requests", "Title=Pens"));
+            Assert.Equal((0, "1"), Host("update", "Requests", "1", "Assigned To="));
+            Assert.Empty(Directory.GetFiles(Drop));
+
+            Assert.Equal((0, "3"), Host("add", "Requests", "Title=Printer & <toner>", "Status=", "Assigned To=2;#Bob Jones"));
+            string file = Assert.Single(Directory.GetFiles(Drop));
+            MimeMessage mail = MimeMessage.Load(file);
             SPWeb web = SPContext.Current.Web;
             Assert.Equal("bob@localhost", mail.To.Mailboxes.Single().Address);
-            Assert.EndsWith(" -:-(" + web.ID + "," + web.Lists["Requests"].ID + ",2)", mail.Subject);
+            Assert.EndsWith(" -:-(" + web.ID + "," + web.Lists["Requests"].ID + ",3)", mail.Subject);
             Assert.Contains("<tr><td>Title:  Printer &amp; &lt;toner&gt;</td></tr><tr></tr><tr><td>Status:  </td></tr>", mail.HtmlBody);
+            string links = "An <a href='http://localhost/sites/requests/Lists/Requests/DispForm.aspx?ID=3'>item</a> in the <a href='http://localhost/sites/requests/Lists/Requests/AllItems.aspx'>";
+            Assert.Contains(links, mail.HtmlBody);
 
-            Assert.Equal((0, "2"), Host("update", "Requests", "2", "Status=Done"));
-            Assert.Equal(2, Directory.GetFiles(Drop).Length);
+            File.Delete(file);
+            Assert.Equal((0, "3"), Host("update", "Requests", "3", "Status=Done"));
+            Assert.Contains(links, MimeMessage.Load(Assert.Single(Directory.GetFiles(Drop))).HtmlBody);
         }
     }
 }
