@@ -27,7 +27,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                     // AfterProperties is keyed by internal field name, so each display name is
                     // first mapped to its internal name. A field missing from the configuration
                     // list throws here and cancels the add.
-                    string lstname = Convert.ToString(properties.List.Fields["ListName"].InternalName);
+                    string lstname = properties.List.Fields["ListName"].InternalName;
                     string lstname1 = Convert.ToString(properties.AfterProperties[lstname]);
 
                     string fieldstoinclude = properties.List.Fields["Fields Name to include in Email"].InternalName;
@@ -59,7 +59,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         chkfieldupdatebyemail = false;
                         foreach (SPField spfield in oListName.Fields)
                         {
-                            if (spfield.Title == _fieldname_updatebyemail.ToString())
+                            if (spfield.Title == _fieldname_updatebyemail)
                             {
                                 chkfieldupdatebyemail = true;
                                 break;
@@ -87,7 +87,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         chkfieldsendemailto = false;
                         foreach (SPField spfield in oListName.Fields)
                         {
-                            if (spfield.Title == _fieldname_sendemailto.ToString())
+                            if (spfield.Title == _fieldname_sendemailto)
                             {
                                 chkfieldsendemailto = true;
                                 break;
@@ -113,7 +113,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         chkfieldstoinclude = false;
                         foreach (SPField spfield in oListName.Fields)
                         {
-                            if (spfield.Title == _fieldstoinclude.ToString())
+                            if (spfield.Title == _fieldstoinclude)
                             {
                                 chkfieldstoinclude = true;
                                 break;
@@ -154,7 +154,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                 if (properties.ListTitle == "Email Connector Configuration")
                 {
 
-                    string lstname = Convert.ToString(properties.List.Fields["ListName"].InternalName);
+                    string lstname = properties.List.Fields["ListName"].InternalName;
 
                     string lstname1 = Convert.ToString(properties.AfterProperties[lstname]);
 
@@ -179,7 +179,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         chkfieldupdatebyemail = false;
                         foreach (SPField spfield in oListName.Fields)
                         {
-                            if (spfield.Title == _fieldname_updatebyemail.ToString())
+                            if (spfield.Title == _fieldname_updatebyemail)
                             {
                                 chkfieldupdatebyemail = true;
                                 break;
@@ -203,7 +203,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         chkfieldsendemailto = false;
                         foreach (SPField spfield in oListName.Fields)
                         {
-                            if (spfield.Title == _fieldname_sendemailto.ToString())
+                            if (spfield.Title == _fieldname_sendemailto)
                             {
                                 chkfieldsendemailto = true;
                                 break;
@@ -229,7 +229,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         chkfieldstoinclude = false;
                         foreach (SPField spfield in oListName.Fields)
                         {
-                            if (spfield.Title == _fieldstoinclude.ToString())
+                            if (spfield.Title == _fieldstoinclude)
                             {
                                 chkfieldstoinclude = true;
                                 break;
@@ -318,7 +318,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         SPUser spUser = userVal.User;
                         string mailTo = spUser.Email;
                         SendMail2(properties.Web, mailTo, properties.ListTitle + " Request " +
-                          title + " -:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")", strbody, properties.ListTitle.ToString(), urlofitem);
+                          title + " -:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")", strbody, properties.ListTitle, urlofitem);
                     }
                 }
             }
@@ -373,7 +373,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         SPUser spUser = userVal.User;
                         string mailTo = spUser.Email;
                         SendMail2(properties.Web, mailTo, properties.ListTitle + " Request " +
-                          title + " -:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")", strbody, properties.ListTitle.ToString(), urlofitem);
+                          title + " -:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")", strbody, properties.ListTitle, urlofitem);
                     }
                 }
             }

@@ -20,7 +20,6 @@ namespace ReadEmail
             string Title = String.Empty;
             MailSettings = settings.Cast<DictionaryEntry>().ToDictionary(d => (string)d.Key, d => (string)d.Value);
             var client = new ImapClient(MailSettings["MailExchangeServer"], Convert.ToInt32(MailSettings["Port"]), true, true);
-            string[] rejectSubj = new string[50];
             if (client.Connect())
             {
                 if (client.Login(MailSettings["UserName"], MailSettings["Password"]))
@@ -115,7 +114,7 @@ namespace ReadEmail
                 
                 foreach (ListItem item in ConfigItems)
                 {
-                    if (Convert.ToString(item["Title"]) == Convert.ToString(list.Title))
+                    if (Convert.ToString(item["Title"]) == list.Title)
                     {
                         DiscussionsFieldName = Convert.ToString(item["DiscussionFieldName"]);
                         break;
