@@ -264,7 +264,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
 
             string fieldname_sendemailto = string.Empty;
             string fieldstoinclude1 = string.Empty;
-            string urlofitem = string.Empty;
+            string itemtoken = string.Empty;
             string strbody = string.Empty;
             string strtable = string.Empty;
 
@@ -283,7 +283,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
 
                 // The token "-:-(webId,listId,itemId)" identifies this exact item. The same token
                 // is appended to the subject so a reply can be tied back to the item.
-                urlofitem = "-:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")";
+                itemtoken = "-:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")";
 
                 
                 foreach (SPListItem item in items)
@@ -318,7 +318,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         SPUser spUser = userVal.User;
                         string mailTo = spUser.Email;
                         SendMail2(properties.Web, mailTo, properties.ListTitle + " Request " +
-                          title + " -:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")", strbody, properties.ListTitle, urlofitem);
+                          title + " " + itemtoken, strbody, properties.ListTitle, itemtoken);
                     }
                 }
             }
@@ -334,7 +334,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
 
             string fieldname_sendemailto = string.Empty;
             string fieldstoinclude1 = string.Empty;
-            string urlofitem = string.Empty;
+            string itemtoken = string.Empty;
             string strbody = string.Empty;
             string strtable = string.Empty;
 
@@ -347,7 +347,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                 fieldname_sendemailto = Convert.ToString(items[0]["Field Name Send Email To"]);
                 fieldstoinclude1 = Convert.ToString(items[0]["Fields Name to include in Email"]);
 
-                urlofitem = "-:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")";
+                itemtoken = "-:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")";
                 foreach (SPListItem item in items)
                 {
 
@@ -373,7 +373,7 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
                         SPUser spUser = userVal.User;
                         string mailTo = spUser.Email;
                         SendMail2(properties.Web, mailTo, properties.ListTitle + " Request " +
-                          title + " -:-(" + properties.Web.ID + "," + properties.ListId + "," + properties.ListItemId + ")", strbody, properties.ListTitle, urlofitem);
+                          title + " " + itemtoken, strbody, properties.ListTitle, itemtoken);
                     }
                 }
             }
