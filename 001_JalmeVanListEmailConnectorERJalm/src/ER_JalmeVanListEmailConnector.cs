@@ -268,12 +268,12 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
             string strbody = string.Empty;
             string strtable = string.Empty;
 
-            SPList oliCurrentList = properties.Web.Lists["Email Connector Configuration"];                  
-            SPQuery query = new SPQuery(oliCurrentList.DefaultView);
+            SPList oConfigList = properties.Web.Lists["Email Connector Configuration"];                  
+            SPQuery query = new SPQuery(oConfigList.DefaultView);
             // Escape keeps list titles containing characters such as & or < from breaking the CAML
             // XML.
             query.Query = "<Where><Eq><FieldRef Name='Title' /><Value Type='Text'>" + System.Security.SecurityElement.Escape(properties.ListTitle) + "</Value></Eq></Where>";
-            SPListItemCollection items = oliCurrentList.GetItems(query);
+            SPListItemCollection items = oConfigList.GetItems(query);
             if (items.Count > 0)
             {
                 // Which user field to read and which fields to list come from the first returned
@@ -338,10 +338,10 @@ namespace JalmeVan.ListEmailConnector.ER_JalmeVanListEmailConnector
             string strbody = string.Empty;
             string strtable = string.Empty;
 
-            SPList oliCurrentList = properties.Web.Lists["Email Connector Configuration"];
-            SPQuery query = new SPQuery(oliCurrentList.DefaultView);
+            SPList oConfigList = properties.Web.Lists["Email Connector Configuration"];
+            SPQuery query = new SPQuery(oConfigList.DefaultView);
             query.Query = "<Where><Eq><FieldRef Name='Title' /><Value Type='Text'>" + System.Security.SecurityElement.Escape(properties.ListTitle) + "</Value></Eq></Where>";
-            SPListItemCollection items = oliCurrentList.GetItems(query);
+            SPListItemCollection items = oConfigList.GetItems(query);
             if (items.Count > 0)
             {
                 fieldname_sendemailto = Convert.ToString(items[0]["Field Name Send Email To"]);
