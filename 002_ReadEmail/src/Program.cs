@@ -97,10 +97,10 @@ namespace ReadEmail
 
                 Web web2 = spSite.OpenWebById(new Guid(parsedEmail["WebId"]));
                 List list = web2.Lists.GetById(new Guid(parsedEmail["ListId"]));
-                ListItem CMISItem = list.GetItemById(Convert.ToInt32(parsedEmail["ItemId"]));
+                ListItem ItemToUpdate = list.GetItemById(Convert.ToInt32(parsedEmail["ItemId"]));
 
                 ctx.Load(list);
-                ctx.Load(CMISItem);
+                ctx.Load(ItemToUpdate);
                 ctx.ExecuteQuery();
 
                 List MailConfigList = web2.Lists.GetByTitle("Email Connector Configuration");
@@ -122,8 +122,8 @@ namespace ReadEmail
                 }
 
 
-                CMISItem.ParseAndSetFieldValue(DiscussionsFieldName, parsedEmail["Comment"]);
-                CMISItem.Update();
+                ItemToUpdate.ParseAndSetFieldValue(DiscussionsFieldName, parsedEmail["Comment"]);
+                ItemToUpdate.Update();
                 ctx.ExecuteQuery();
                 oEmail.Seen = true;
 
